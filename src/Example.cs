@@ -25,6 +25,7 @@ public partial class Example : Node3D {
 		// Get references to UI elements
 		_menu = GetNode<Control>("CanvasLayer/CanvasLayer/Menu");
 		_planetManager = new PlanetManager();
+		_planetManager.Name = "PlanetManager";
 		AddChild(_planetManager);
 		// The grid is generated before the headless check, so it exists in every mode.
 		_planetManager.GeneratePlanetGrid(30, 30, 30, 800, 800, Vector3.Zero);
