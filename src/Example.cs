@@ -357,6 +357,7 @@ public partial class Example : Node3D {
 		SphereMesh sphereMesh = new SphereMesh();
 		sphereMesh.Radius = 5f;
 		sphereMesh.Height = 10f;
+		mesh.Name = "MeshInstance3D";
 		mesh.Mesh = sphereMesh;
 		squishyBall.AddChild(mesh);
 
