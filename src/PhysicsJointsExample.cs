@@ -31,6 +31,10 @@ public partial class PhysicsJointsExample : Node3D
 
 		body1.GravityScale = 1.0f;  // Allow the body to fall due to gravity
 		body2.GravityScale = 1.0f;  // Allow the body to fall due to gravity
+		// Bodies are added before the joint is built: a node outside the tree has no path, so
+		// GetPath would leave NodeA and NodeB empty.
+		AddChild(body1);
+		AddChild(body2);
 
 		// The midpoint is 1.5 units from body1, in the middle of the gap between the two boxes.
 		var pinJoint = new PinJoint3D
@@ -40,10 +44,6 @@ public partial class PhysicsJointsExample : Node3D
 			Position = position + new Vector3(1.5f, 0, 0) // Positioning joint midway
 		};
 
-		// Bodies are added before the joint so both NodeA and NodeB paths resolve once the joint
-		// enters the tree.
-		AddChild(body1);
-		AddChild(body2);
 		AddChild(pinJoint);
 	}
 
@@ -55,6 +55,8 @@ public partial class PhysicsJointsExample : Node3D
 
 		body1.GravityScale = 1.0f;  // Allow the body to fall due to gravity
 		body2.GravityScale = 1.0f;  // Allow the body to fall due to gravity
+		AddChild(body1);
+		AddChild(body2);
 
 		var hingeJoint = new HingeJoint3D
 		{
@@ -63,8 +65,6 @@ public partial class PhysicsJointsExample : Node3D
 			Position = position + new Vector3(1.5f, 0, 0) // Positioning joint midway
 		};
 
-		AddChild(body1);
-		AddChild(body2);
 		AddChild(hingeJoint);
 	}
 
@@ -76,6 +76,8 @@ public partial class PhysicsJointsExample : Node3D
 
 		body1.GravityScale = 1.0f;  // Allow the body to fall due to gravity
 		body2.GravityScale = 1.0f;  // Allow the body to fall due to gravity
+		AddChild(body1);
+		AddChild(body2);
 
 		var sliderJoint = new SliderJoint3D
 		{
@@ -84,8 +86,6 @@ public partial class PhysicsJointsExample : Node3D
 			Position = position + new Vector3(1.5f, 0, 0) // Positioning joint midway
 		};
 
-		AddChild(body1);
-		AddChild(body2);
 		AddChild(sliderJoint);
 	}
 
@@ -97,6 +97,8 @@ public partial class PhysicsJointsExample : Node3D
 
 		body1.GravityScale = 1.0f;  // Allow the body to fall due to gravity
 		body2.GravityScale = 1.0f;  // Allow the body to fall due to gravity
+		AddChild(body1);
+		AddChild(body2);
 
 		var coneTwistJoint = new ConeTwistJoint3D
 		{
@@ -105,8 +107,6 @@ public partial class PhysicsJointsExample : Node3D
 			Position = position + new Vector3(1.5f, 0, 0) // Positioning joint midway
 		};
 
-		AddChild(body1);
-		AddChild(body2);
 		AddChild(coneTwistJoint);
 	}
 
