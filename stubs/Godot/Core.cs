@@ -285,7 +285,7 @@ public static class Engine
 	{
 		_clock += delta;
 		FrameTimes.Enqueue(_clock);
-		while (FrameTimes.Peek() <= _clock - 1.0) FrameTimes.Dequeue();
+		while (FrameTimes.Peek() <= _clock - 1.0 + 1e-9) FrameTimes.Dequeue();
 	}
 }
 

@@ -20,7 +20,7 @@ public static class Program
 		var input = new Thread(() => { string line; while ((line = Console.ReadLine()) != null) lines.Enqueue(line); }) { IsBackground = true };
 		input.Start();
 		var clock = Stopwatch.StartNew();
-		double last = 0, waitUntil = 0;
+		double last = 0, waitUntil = 0, next = 0;
 		var quit = false;
 		Console.CancelKeyPress += (_, e) => { e.Cancel = true; quit = true; };
 		while (!quit)
@@ -37,7 +37,9 @@ public static class Program
 			}
 			tree.Step(Math.Min(now - last, 0.25));
 			last = now;
-			double sleep = SceneTree.PhysicsStep - (clock.Elapsed.TotalSeconds - now);
+			// Frames keep to a schedule, so Sleep's whole milliseconds do not add up to more than 60 a second.
+			next = Math.Max(next + SceneTree.PhysicsStep, now);
+			double sleep = next - clock.Elapsed.TotalSeconds;
 			if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
 		}
 		tree.Quit();
