@@ -96,7 +96,7 @@ public partial class Planet : Node3D
         foreach (Node child in GetChildren())
         {
             // If you want to keep the main planet mesh child:
-            if (child.Name == "PlanetMesh")
+            if (child.Name == "MeshInstance3D")
                 continue;
 
             // Otherwise, remove everything we generated

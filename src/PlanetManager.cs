@@ -1,5 +1,6 @@
 using Godot;
 using System.Collections.Generic;
+using System.Linq;
 
 public partial class PlanetManager : Node3D
 {
@@ -9,11 +10,6 @@ public partial class PlanetManager : Node3D
 	/// Keyed by world position, so planets sharing a position share one node.
 	/// </summary>
 	private Dictionary<Vector3, Node3D> _activePlanets = new();
-	private float _spawnRadius = 10000f;
-	private float _despawnRadius = 15000f;
-	private float _initRadius = 2000f;
-	private float _deinitRadius = 2500f;
-	private int _maxInitPlanets = 50;
 	private float _gridSpacing = 800f;
 	private float _verticalSpacing = 800f;
 
@@ -36,6 +32,7 @@ public partial class PlanetManager : Node3D
 
 		// Spawn planets within the spawn radius
 		var activeCells = new List<Vector3>();
+		int initializedCount = _activePlanets.Values.Count(node => node is Planet { IsInitialized: true });
 
 		// Only the 5x5x5 block of cells around the player is scanned, so with 800-unit spacing a
 		// planet about 2000 units off an axis can be missed even though it is inside the spawn
@@ -61,7 +58,7 @@ public partial class PlanetManager : Node3D
 						float distance = playerPosition.DistanceTo(planet.Position);
 						
 						// Spawn logic
-						if (distance <= _spawnRadius)
+						if (distance <= Global.SpawnRadius)
 						{
 							activeCells.Add(planet.Position);
 							if (!_activePlanets.ContainsKey(planet.Position))
@@ -72,24 +69,25 @@ public partial class PlanetManager : Node3D
 						}
 
 						// Initialization logic
-						if (distance <= _initRadius)
+						if (distance <= Global.InitRadius)
 						{
 							// This lookup cannot miss because the init radius is smaller than the
 							// spawn radius, so the planet was added above in this same pass.
 							var planetNode = _activePlanets[planet.Position];
 							if (planetNode is Planet planetInstance)
 							{
-								if (!planetInstance.IsInitialized)
+								if (!planetInstance.IsInitialized && initializedCount < Global.MaxInitPlanets)
 								{
 									// Calculate the cell for the planet
 									var planetCell = new Vector3I(
-										Mathf.FloorToInt(planet.Position.X / _spawnRadius),
+										Mathf.FloorToInt(planet.Position.X / _gridSpacing),
 										Mathf.FloorToInt(planet.Position.Y / _verticalSpacing),
-										Mathf.FloorToInt(planet.Position.Z / _spawnRadius)
+										Mathf.FloorToInt(planet.Position.Z / _gridSpacing)
 									);
 
 									// Pass the planet's seed and its cell to the planet instance
 									planetInstance.Initialize(planet.Seed.ToString(), true, planetCell);
+									initializedCount++;
 								}
 							}
 						}
@@ -103,9 +101,11 @@ public partial class PlanetManager : Node3D
 		foreach (var kvp in _activePlanets)
 		{
 			float distance = playerPosition.DistanceTo(kvp.Key);
+			if (distance > Global.DeinitRadius && kvp.Value is Planet planetInstance)
+				planetInstance.DeInitialize();
 			// The despawn radius is larger than the spawn radius, so a planet near the edge is not
 			// removed and respawned on every small move.
-			if (distance > _despawnRadius)
+			if (distance > Global.DespawnRadius)
 			{
 				planetsToRemove.Add(kvp.Key);
 			}
@@ -130,19 +130,6 @@ public partial class PlanetManager : Node3D
 
 		// Set the planet's position
 		planetNode.Position = planetData.Position;
-
-		// Assign planet parameters
-		if (planetNode is Planet planetInstance)
-		{
-			 // Calculate the current cell for the planet
-        var planetCell = new Vector3I(
-            Mathf.FloorToInt(planetData.Position.X / _gridSpacing),
-            Mathf.FloorToInt(planetData.Position.Y / _verticalSpacing),
-            Mathf.FloorToInt(planetData.Position.Z / _gridSpacing)
-        );
-        
-        planetInstance.Initialize(planetData.Seed.ToString(), true, planetCell);
-		}
 
 		// Add the planet to the scene
 		AddChild(planetNode);
