@@ -10,6 +10,11 @@ public partial class PlanetManager : Node3D
 	/// Keyed by world position, so planets sharing a position share one node.
 	/// </summary>
 	private Dictionary<Vector3, Node3D> _activePlanets = new();
+	private float _spawnRadius = 10000f;
+	private float _despawnRadius = 15000f;
+	private float _initRadius = 2000f;
+	private float _deinitRadius = 2500f;
+	private int _maxInitPlanets = 50;
 	private float _gridSpacing = 800f;
 	private float _verticalSpacing = 800f;
 
