@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace Godot;
 
-public enum Error { Ok, Failed, CantCreate, AlreadyInUse }
+public enum Error { Ok, Failed, CantCreate }
 public enum PropertyHint { None }
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
@@ -53,8 +53,6 @@ public sealed class NodePath
 	private readonly string _path;
 	public NodePath(string path) { _path = path ?? ""; }
 	public static implicit operator NodePath(string path) => new NodePath(path);
-	public bool IsAbsolute() => _path.StartsWith("/");
-	public bool IsEmpty => _path.Length == 0;
 	public override string ToString() => _path;
 }
 
@@ -306,7 +304,7 @@ public static class DisplayServer
 	public static void WindowSetSize(Vector2I size) => Size = size;
 }
 
-public enum Key { A, D, R, S, W, Up, Down, Left, Right, Space, Escape }
+public enum Key { A, D, R, S, W, Up, Down, Space, Escape }
 
 /// <summary>Keys held by the start program (its hold/release commands) and the mouse mode.</summary>
 public static class Input

@@ -39,9 +39,7 @@ public struct Vector3 : IEquatable<Vector3>
 	public static Vector3 Zero => new(0f, 0f, 0f);
 	public static Vector3 One => new(1f, 1f, 1f);
 	public static Vector3 Up => new(0f, 1f, 0f);
-	public static Vector3 Down => new(0f, -1f, 0f);
 	public static Vector3 Right => new(1f, 0f, 0f);
-	public static Vector3 Left => new(-1f, 0f, 0f);
 	public static Vector3 Forward => new(0f, 0f, -1f);
 	public static Vector3 Back => new(0f, 0f, 1f);
 
@@ -66,7 +64,6 @@ public struct Vector3 : IEquatable<Vector3>
 	public float DistanceTo(Vector3 to) => (to - this).Length();
 	public float Dot(Vector3 b) => X * b.X + Y * b.Y + Z * b.Z;
 	public Vector3 Cross(Vector3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
-	public Vector3 Abs() => new(MathF.Abs(X), MathF.Abs(Y), MathF.Abs(Z));
 
 	public override string ToString() =>
 		$"({X.ToString(CultureInfo.InvariantCulture)}, {Y.ToString(CultureInfo.InvariantCulture)}, {Z.ToString(CultureInfo.InvariantCulture)})";
@@ -157,10 +154,7 @@ public struct Basis
 		return new Basis(new Vector3(r0.X, r1.X, r2.X), new Vector3(r0.Y, r1.Y, r2.Y), new Vector3(r0.Z, r1.Z, r2.Z));
 	}
 
-	public bool IsEqualApprox(Basis b) => VecApprox(X, b.X) && VecApprox(Y, b.Y) && VecApprox(Z, b.Z);
 
-	private static bool VecApprox(Vector3 a, Vector3 b) =>
-		Mathf.IsEqualApprox(a.X, b.X) && Mathf.IsEqualApprox(a.Y, b.Y) && Mathf.IsEqualApprox(a.Z, b.Z);
 }
 
 public struct Transform3D
@@ -168,7 +162,6 @@ public struct Transform3D
 	public Basis Basis;
 	public Vector3 Origin;
 	public Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
-	public static Transform3D Identity => new(Basis.Identity, Vector3.Zero);
 	public static Transform3D operator *(Transform3D a, Transform3D b) => new(a.Basis * b.Basis, a.Basis * b.Origin + a.Origin);
 	public static Vector3 operator *(Transform3D t, Vector3 v) => t.Basis * v + t.Origin;
 	public Transform3D AffineInverse() { Basis inv = Basis.Inverse(); return new Transform3D(inv, inv * -Origin); }
@@ -212,8 +205,6 @@ public static class Colors
 	public static Color Yellow => new(1f, 1f, 0f);
 	public static Color Green => new(0f, 1f, 0f);
 	public static Color Blue => new(0f, 0f, 1f);
-	public static Color White => new(1f, 1f, 1f);
-	public static Color Black => new(0f, 0f, 0f);
 }
 
 public static class Mathf
@@ -223,22 +214,13 @@ public static class Mathf
 	public static float Sin(float s) => MathF.Sin(s);
 	public static float Cos(float s) => MathF.Cos(s);
 	public static float Abs(float s) => MathF.Abs(s);
-	public static float Sqrt(float s) => MathF.Sqrt(s);
 	public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
 	public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-	public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 	public static float DegToRad(float deg) => deg * (Pi / 180f);
 	public static float RadToDeg(float rad) => rad * (180f / Pi);
 	public static int FloorToInt(float s) => (int)MathF.Floor(s);
 	public static float DbToLinear(float db) => MathF.Exp(db * 0.115129254649702284f);      // ln(10) / 20
 	public static float LinearToDb(float linear) => MathF.Log(linear) * 8.68588963806503655f; // 20 / ln(10)
-
-	public static bool IsEqualApprox(float a, float b)
-	{
-		if (a == b) return true;
-		float tolerance = MathF.Max(1e-5f * MathF.Abs(a), 1e-5f);
-		return MathF.Abs(a - b) < tolerance;
-	}
 }
 
 public struct Rect2
@@ -271,5 +253,4 @@ public class RandomNumberGenerator
 		return (xorshifted >> rot) | (xorshifted << (-rot & 31));
 	}
 
-	public float Randf() => (Randi() >> 8) * (1f / 16777216f);
 }

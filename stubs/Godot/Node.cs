@@ -317,7 +317,6 @@ public class Timer : Node
 
 	public override void _Ready() { if (Autostart) Start(); }
 	public void Start() => _left = WaitTime;
-	public void Stop() => _left = -1;
 
 	internal override void InternalProcess(double delta)
 	{
@@ -336,7 +335,7 @@ public class CanvasLayer : Node
 
 public class Control : Node
 {
-	[Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2 }
+	[Flags] public enum SizeFlags { Fill = 1, Expand = 2 }
 	public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
 	public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
 	public float AnchorTop { get; set; }
@@ -344,7 +343,6 @@ public class Control : Node
 	public float AnchorLeft { get; set; }
 	public float AnchorRight { get; set; }
 	public Vector2 Size { get; set; }
-	public bool Visible { get; set; } = true;
 }
 
 public class Label : Control { public string Text { get; set; } = ""; }

@@ -10,10 +10,9 @@ public class CollisionObject3D : Node3D
 	public uint CollisionMask { get; set; } = 1;
 }
 
-public class PhysicsBody3D : CollisionObject3D { }
-public class StaticBody3D : PhysicsBody3D { }
+public class StaticBody3D : CollisionObject3D { }
 
-public class RigidBody3D : PhysicsBody3D
+public class RigidBody3D : CollisionObject3D
 {
 	public enum FreezeModeEnum { Static, Kinematic }
 	public float Mass { get; set; } = 1f;

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 
 namespace Godot;
 
-public class VisualInstance3D : Node3D { }
-public class GeometryInstance3D : VisualInstance3D { public Material MaterialOverride { get; set; } }
+public class GeometryInstance3D : Node3D { public Material MaterialOverride { get; set; } }
 public class MeshInstance3D : GeometryInstance3D { public Mesh Mesh { get; set; } }
 public class Camera3D : Node3D { public bool Current { get; set; } }
 
@@ -23,10 +22,9 @@ public class OmniLight3D : Light3D
 }
 
 public class Mesh : Resource { }
-public class PrimitiveMesh : Mesh { }
-public class BoxMesh : PrimitiveMesh { public Vector3 Size { get; set; } = Vector3.One; }
+public class BoxMesh : Mesh { public Vector3 Size { get; set; } = Vector3.One; }
 
-public class SphereMesh : PrimitiveMesh
+public class SphereMesh : Mesh
 {
 	public float Radius { get; set; } = 0.5f;
 	public float Height { get; set; } = 1f;
@@ -34,7 +32,7 @@ public class SphereMesh : PrimitiveMesh
 	public int Rings { get; set; } = 32;
 }
 
-public class CylinderMesh : PrimitiveMesh
+public class CylinderMesh : Mesh
 {
 	public float TopRadius { get; set; } = 0.5f;
 	public float BottomRadius { get; set; } = 0.5f;

@@ -148,7 +148,7 @@ public class UnjoinedScriptsTests
 				foreach (var key in held) Input.Hold(key, false);
 				Near(expected, local.LinearVelocity);
 			}
-			float diagonal = 10 / Mathf.Sqrt(2);
+			float diagonal = 10 / MathF.Sqrt(2);
 			Move(new Vector3(0, -3, -10), Key.W);
 			Move(new Vector3(0, -3, 10), Key.S);
 			Move(new Vector3(-10, -3, 0), Key.A);
