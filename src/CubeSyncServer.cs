@@ -1156,6 +1156,7 @@ public partial class CubeSyncServer : Node
                         if (node.GetParent() != null)
                             node.GetParent().RemoveChild(node);
                         node.QueueFree();
+                        _joints.Remove(nodeToRemove);
                         GD.Print("[TCP] Despawned node: " + nodeToRemove);
                     }
                 });
