@@ -212,7 +212,7 @@ public class GodotObject
 	{
 		for (var type = GetType(); type != null; type = type.BaseType)
 		{
-			var p = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+			var p = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
 			if (p != null) return p;
 		}
 		return null;
