@@ -239,8 +239,7 @@ public class HeadlessServerTests : IDisposable
 		using var other = new Agent(_tree, 20212);
 		_clientTree = TestSupport.Launch();
 		var client = _clientTree.Root.GetNode<Example>("Main");
-		client.GetNode<LineEdit>("CanvasLayer/CanvasLayer/Menu/Panel/UDPPort").Text = "20210";
-		client.GetNode<LineEdit>("CanvasLayer/CanvasLayer/Menu/Panel/TCPPort").Text = "20211";
+		TestSupport.SetPorts(client, 20210);
 		client.Call("OnJoinPressed");
 		Spawn(agent, ("a", 0));
 		Spawn(other, ("b", 2));

@@ -18,11 +18,9 @@ public class HostAndJoinTests
 		public readonly SceneTree Host = Launch(), Client = Launch();
 		private readonly int _udp = Global.UDPServerPort, _tcp = Global.TCPActionServerPort, _workers = Global.TCPServerPort;
 
-		public Pair(int udp, int tcp, int workers, bool join = true)
+		public Pair(int udp, bool join = true)
 		{
-			foreach (var tree in new[] { Host, Client })
-				foreach (var (field, port) in new[] { ("UDPPort", udp), ("TCPPort", tcp), ("TCPWorkers", workers) })
-					tree.Root.GetNode<Node>("Main/CanvasLayer/CanvasLayer/Menu/Panel/" + field).Set("Text", port.ToString());
+			foreach (var tree in new[] { Host, Client }) TestSupport.SetPorts(tree.Root.GetNode<Node>("Main"), udp);
 			Host.Root.GetNode<Node>("Main").Call("OnHostPressed");
 			if (join) Join();
 		}
@@ -65,7 +63,7 @@ public class HostAndJoinTests
 	[Fact]
 	public void JoinSpawnsBothPlayersOnBothPeersWithOnlyTheLocalCameraCurrent()
 	{
-		using var p = new Pair(21001, 21002, 21003);
+		using var p = new Pair(21001);
 		var pool = TestSupport.Field<TcpPoolServer>(p.OnHost<Example>(""), "_tcpPoolServer");
 		Assert.True(p.Until(() => p.BothPlayersOnBoth() && TestSupport.Field<List<TcpClient>>(pool, "_clients").Count == 1));
 		string client = p.ClientId.ToString();
@@ -80,7 +78,7 @@ public class HostAndJoinTests
 	[Fact]
 	public void ClientGetsExistingAndNewCubesTransformsColoursRemovalsJointsAndBones()
 	{
-		using var p = new Pair(21011, 21012, 21013, join: false);
+		using var p = new Pair(21011, join: false);
 		var agent = Agent(21013);
 		Send(agent, """{"type":"spawn_cube","position":[0,5,0],"cube_name":"a"}""");
 		Send(agent, """{"type":"spawn_cube","position":[2,5,0],"cube_name":"b"}""");
@@ -126,7 +124,7 @@ public class HostAndJoinTests
 	[Fact]
 	public void PlayerPositionAndScaleReachTheOtherPeerOnlyFromTheAuthority()
 	{
-		using var p = new Pair(21021, 21022, 21023);
+		using var p = new Pair(21021);
 		Assert.True(p.Until(p.BothPlayersOnBoth));
 		string client = p.ClientId.ToString();
 		Input.Hold(Key.W, true);
@@ -148,7 +146,7 @@ public class HostAndJoinTests
 	[Fact]
 	public void SpaceOnTheClientAndHandleClientCubeRequestCreateTheCubeOnHostAndClient()
 	{
-		using var p = new Pair(21031, 21032, 21033);
+		using var p = new Pair(21031);
 		Assert.True(p.Until(p.BothPlayersOnBoth));
 		p.Client.PushInput(new InputEventKey { Keycode = Key.Space, Pressed = true });
 		Assert.True(p.Until(() => p.Cubes(p.Host).Count == 1 && p.Cubes(p.Client).Count == 1));

@@ -63,13 +63,13 @@ public class MenuMusicJointsBallTests
 			main.Call("ToggleCanvasLayer");
 			Assert.True(inner.Visible);
 
-			SetPorts(main, "23001", "23002", "23003");
+			TestSupport.SetPorts(main, 23001);
 			main.Call("OnHostPressed");
 			Assert.False(inner.Visible);
 
 			client = TestSupport.Launch();
 			var clientMain = client.Root.GetNode<Example>("Main");
-			SetPorts(clientMain, "23001", "23002", "23003");
+			TestSupport.SetPorts(clientMain, 23001);
 			clientMain.Call("OnJoinPressed");
 			Assert.False(clientMain.GetNode<CanvasLayer>("CanvasLayer/CanvasLayer").Visible);
 		}
@@ -79,13 +79,6 @@ public class MenuMusicJointsBallTests
 			host.Quit();
 			(Global.UDPServerPort, Global.TCPActionServerPort, Global.TCPServerPort) = (udp, tcp, workers);
 		}
-	}
-
-	private static void SetPorts(Node main, string udp, string tcp, string workers)
-	{
-		main.GetNode<LineEdit>("CanvasLayer/CanvasLayer/Menu/Panel/UDPPort").Text = udp;
-		main.GetNode<LineEdit>("CanvasLayer/CanvasLayer/Menu/Panel/TCPPort").Text = tcp;
-		main.GetNode<LineEdit>("CanvasLayer/CanvasLayer/Menu/Panel/TCPWorkers").Text = workers;
 	}
 
 	[Fact]

@@ -39,7 +39,7 @@ public class PlayerAndPlanetStreamingTests
 		public Example Host(int udp, Vector3 playerAt = default)
 		{
 			var main = Start();
-			Ports(main, udp);
+			TestSupport.SetPorts(main, udp);
 			main.Call("OnHostPressed");
 			main.GetNode<PlayerCharacter>("1").Position = playerAt;
 			return main;
@@ -48,7 +48,7 @@ public class PlayerAndPlanetStreamingTests
 		public Example Join(int udp)
 		{
 			var main = Start();
-			Ports(main, udp);
+			TestSupport.SetPorts(main, udp);
 			main.Call("OnJoinPressed");
 			Until(() => main.GetNodeOrNull<PlayerCharacter>(main.Multiplayer.GetUniqueId().ToString()) != null && main.GetNodeOrNull<Node>("1") != null);
 			return main;
@@ -75,14 +75,6 @@ public class PlayerAndPlanetStreamingTests
 			Input.MouseMode = Input.MouseModeEnum.Visible;
 			DisplayServer.WindowSetSize(_window.Item1);
 			DisplayServer.WindowSetMode(_window.Item2);
-		}
-
-		private static void Ports(Example main, int udp)
-		{
-			const string panel = "CanvasLayer/CanvasLayer/Menu/Panel/";
-			main.GetNode<LineEdit>(panel + "UDPPort").Text = udp.ToString();
-			main.GetNode<LineEdit>(panel + "TCPPort").Text = (udp + 1).ToString();
-			main.GetNode<LineEdit>(panel + "TCPWorkers").Text = (udp + 2).ToString();
 		}
 	}
 

@@ -16,6 +16,13 @@ public static class TestSupport
 		for (int i = 0; i < count; i++) tree.Step(SceneTree.PhysicsStep);
 	}
 
+	/// <summary>The main scene's menu fields: UDPPort udp, TCPPort udp + 1, TCPWorkers udp + 2.</summary>
+	public static void SetPorts(Node main, int udp)
+	{
+		foreach (var (field, port) in new[] { ("UDPPort", udp), ("TCPPort", udp + 1), ("TCPWorkers", udp + 2) })
+			main.GetNode<LineEdit>("CanvasLayer/CanvasLayer/Menu/Panel/" + field).Text = port.ToString();
+	}
+
 	public static T Field<T>(object obj, string name) =>
 		(T)obj.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(obj);
 }
