@@ -265,14 +265,8 @@ public class PlayerAndPlanetStreamingTests
 		Assert.Equal(4, Planets(main).Count);
 		var initialized = Initialized(main).ToList();
 		Assert.Equal(3, initialized.Count);
-		const string end = "<???DONE???---";
-		using var agent = new TcpClient("127.0.0.1", 22092) { ReceiveTimeout = 5000 };
-		var stream = agent.GetStream();
-		stream.Write(Encoding.UTF8.GetBytes("my_secure_password" + end + "{\"type\":\"get_planets\"}" + end));
-		var reply = "";
-		var buffer = new byte[1 << 16];
-		for (int i = 0; i < 100 && reply.Split(end).Length < 3; i++) reply += Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer));
-		var cells = System.Text.Json.JsonDocument.Parse(reply.Split(end)[1]).RootElement.EnumerateObject().Select(p => p.Name);
+		using var agent = new Agent(main.GetTree(), 22092);
+		var cells = System.Text.Json.JsonDocument.Parse(agent.Ask("{'type':'get_planets'}", step: false)).RootElement.EnumerateObject().Select(p => p.Name);
 		Assert.Equal(initialized.Select(p => new Vector3I((int)p.X / 800, (int)p.Y / 800, (int)p.Z / 800).ToString()).OrderBy(c => c), cells.OrderBy(c => c));
 		// 1500 from the origin: the origin's planet is deinitialised but kept, the one at (0, 0, 800) despawned.
 		main.GetNode<PlayerCharacter>("1").Position = new Vector3(0, 0, -1500);
