@@ -99,10 +99,7 @@ public readonly struct Variant
 
 public readonly struct Callable
 {
-	public GodotObject Target { get; }
-	public StringName Method { get; }
-	public Callable(GodotObject target, StringName method) { Target = target; Method = method; }
-	public Variant Call(params Variant[] args) => Target.Call(Method, args);
+	public Callable(GodotObject target, StringName method) { }
 }
 
 public static class GD
@@ -147,7 +144,6 @@ public static class ProjectSettings
 public class GodotObject
 {
 	private Dictionary<string, Variant> _meta;
-	private Dictionary<string, List<Callable>> _connections;
 	internal bool Freed;
 
 	public static bool IsInstanceValid(GodotObject obj) => obj != null && !obj.Freed;
@@ -157,11 +153,8 @@ public class GodotObject
 	public bool HasMeta(StringName name) => _meta != null && _meta.ContainsKey(name);
 	internal void CopyMetaTo(GodotObject other) { if (_meta != null) other._meta = new(_meta); }
 
-	public Error Connect(StringName signal, Callable callable)
-	{
-		((_connections ??= new()).TryGetValue(signal, out var list) ? list : _connections[signal] = new()).Add(callable);
-		return Error.Ok;
-	}
+	/// <summary>Nothing emits the engine's signals here (no physics), so a connection is accepted and not kept.</summary>
+	public Error Connect(StringName signal, Callable callable) => Error.Ok;
 
 	/// <summary>Calls a method by its name as written, or by its snake_case engine name.</summary>
 	public Variant Call(StringName method, params Variant[] args)
