@@ -13,7 +13,7 @@ using Timer = Godot.Timer;
 public partial class CubeSyncServer : Node
 {
     private Dictionary<string, RigidBody3D> _cubes = new Dictionary<string, RigidBody3D>();
-    private const string SHARED_PASSWORD = "my_secure_password";
+    private static string SHARED_PASSWORD => Global.SharedPassword;
     private const float POSITION_THRESHOLD = 0.01f;
     private const float ROTATION_THRESHOLD = 0.5f;
     private Dictionary<string, (Vector3 pos, Vector3 rot)> _lastSyncData
@@ -369,7 +369,7 @@ public partial class CubeSyncServer : Node
         }
     }
 
-    [Rpc(MultiplayerApi.RpcMode.AnyPeer)]
+    [Rpc(MultiplayerApi.RpcMode.Authority)]
     private void RemoveCubeFromClient(string cubeName)
     {
         if (_cubes.TryGetValue(cubeName, out RigidBody3D cube))
@@ -546,7 +546,7 @@ public partial class CubeSyncServer : Node
             action();
     }
 
-    [Rpc(MultiplayerApi.RpcMode.AnyPeer)]
+    [Rpc(MultiplayerApi.RpcMode.Authority)]
     private void SyncCubeTransform(string cubeName, Vector3 position, Vector3 rotation)
     {
         if (_cubes.TryGetValue(cubeName, out RigidBody3D cube))
@@ -709,6 +709,8 @@ public partial class CubeSyncServer : Node
     {
         var stream = client.GetStream();
         byte[] buffer = new byte[1024];
+        var decoder = Encoding.UTF8.GetDecoder();
+        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (!ct.IsCancellationRequested)
@@ -728,7 +730,7 @@ public partial class CubeSyncServer : Node
                     break;
                 }
 
-                string rawData = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                string rawData = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
 
                 TcpClientInfo info;
                 lock (_tcpClients)
@@ -1150,8 +1152,11 @@ public partial class CubeSyncServer : Node
                         Rpc(nameof(SyncRemoveBoneVisual), nodeToRemove);
                     }
 
+                    if (_cubes.ContainsKey(nodeToRemove))
+                        CleanupCube(nodeToRemove);
+
                     Node3D node = GetNodeOrNull<Node3D>(nodeToRemove);
-                    if (node != null)
+                    if (node != null && IsAncestorOf(node))
                     {
                         if (node.GetParent() != null)
                             node.GetParent().RemoveChild(node);
@@ -1853,8 +1858,8 @@ public partial class CubeSyncServer : Node
 
                 EnqueueAction(() =>
                 {
-                    RigidBody3D rb1 = _cubes[cube1Name];
-                    RigidBody3D rb2 = _cubes[cube2Name];
+                    if (!_cubes.TryGetValue(cube1Name, out RigidBody3D rb1) || !_cubes.TryGetValue(cube2Name, out RigidBody3D rb2))
+                        return;
                     var pinJoint = new PinJoint3D();
                     pinJoint.GlobalPosition = anchorPos;
                     string boneName = $"bone_pin_{cube1Name}_{cube2Name}_{Guid.NewGuid()}";
@@ -1929,15 +1934,15 @@ public partial class CubeSyncServer : Node
                 }
                 else if (jointNode is SliderJoint3D slider)
                 {
-                    HandleSliderParam(slider, paramName, value);
+                    EnqueueAction(() => HandleSliderParam(slider, paramName, value));
                 }
                 else if (jointNode is ConeTwistJoint3D coneTwist)
                 {
-                    HandleConeTwistParam(coneTwist, paramName, value);
+                    EnqueueAction(() => HandleConeTwistParam(coneTwist, paramName, value));
                 }
                 else if (jointNode is PinJoint3D pin)
                 {
-                    HandlePinJointParam(pin, paramName, value);
+                    EnqueueAction(() => HandlePinJointParam(pin, paramName, value));
                 }
                 else
                 {
@@ -2098,8 +2103,11 @@ public partial class CubeSyncServer : Node
             }
             else if (cmdType == "get_cube_list")
             {
-                // Clients have no direct access to the cube list, so send a copy back
-                var cubeList = new List<string>(_cubes.Keys);
+                // Clients have no direct access to the cube list, so send a copy back, taken on the
+                // main thread, which adds and removes cubes
+                var listed = new TaskCompletionSource<List<string>>(TaskCreationOptions.RunContinuationsAsynchronously);
+                EnqueueAction(() => listed.SetResult(new List<string>(_cubes.Keys)));
+                var cubeList = await listed.Task;
 
                 var response = new Dictionary<string, object>
                 {
@@ -2214,7 +2222,9 @@ public partial class CubeSyncServer : Node
 
     private void ApplyForceAndRotationToClientCube(TcpClient client, Vector3 force, Vector3 rotation)
     {
-        if (!_tcpClients.TryGetValue(client, out var clientInfo) || string.IsNullOrEmpty(clientInfo.OwnedCubeName)) return;
+        TcpClientInfo clientInfo;
+        lock (_tcpClients)
+            if (!_tcpClients.TryGetValue(client, out clientInfo) || string.IsNullOrEmpty(clientInfo.OwnedCubeName)) return;
         if (!_cubes.TryGetValue(clientInfo.OwnedCubeName, out var cube)) return;
 
         if (force.Length() > 0f)

@@ -72,8 +72,13 @@ public partial class CustomMultiplayerSynchronizer : MultiplayerSynchronizer
 	[Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal=true)]
 	private void SetRemoteScale(Vector3 value)
 	{
+		// Only a non-authority's request reaches the authority, which is then the server: it
+		// applies the scale and passes it on to every peer.
 		if (IsMultiplayerAuthority() == true)
+		{
+			Scale = value;
 			return;
+		}
 
 		if (!IsSentByAuthority() && Multiplayer.GetUniqueId() != 1)
 			return;

@@ -1,5 +1,6 @@
 using Godot;
 using System;
+using System.Globalization;
 using System.Net.Sockets;
 
 public partial class Example : Node3D {
@@ -60,7 +61,8 @@ public partial class Example : Node3D {
 		//add client for the TCP action server
 		var tcpPort = Convert.ToInt32(_menu.GetNode<LineEdit>("Panel/TCPPort").Text);
 
-		// initiate TCP client connection
+		// initiate TCP client connection, closing the one of an earlier Join
+		_tcpClient?.Close();
 		_tcpClient = new TcpClient();
 		// Connect blocks until the connection succeeds and throws if it fails. By that point the
 		// ENet peer is already assigned and the menu hidden.
@@ -145,9 +147,9 @@ public partial class Example : Node3D {
 	{
 		if (_tcpClientStream != null && _tcpClientStream.CanWrite){
 			// The wire format is two Vector3 strings joined by ';', for example "(1, 2, 3);(0, 90,
-			// 0)". OnTcpMessage and ParseVector3 rely on exactly this shape.
+			// 0)", ended by a newline. OnTcpMessage and ParseVector3 rely on exactly this shape.
 			string msg = $"{position};{rotation}";
-			byte[] data = System.Text.Encoding.UTF8.GetBytes(msg);
+			byte[] data = System.Text.Encoding.UTF8.GetBytes(msg + "\n");
 			_tcpClientStream.Write(data, 0, data.Length);
 			GD.Print("Sent TCP message: " + msg);
 		}
@@ -183,12 +185,13 @@ public partial class Example : Node3D {
 		s = s.Replace("(", "").Replace(")", "").Trim();
 		string[] comps = s.Split(',');
 		// A part that does not hold three components gives Vector3.Zero rather than an error. A
-		// component that is not a number makes float.Parse throw.
+		// component that is not a number makes float.Parse throw. Numbers are read with '.' as
+		// the decimal point, as Vector3 writes them, whatever the machine's culture.
 		if (comps.Length != 3)
 			return Vector3.Zero;
-		float x = float.Parse(comps[0]);
-		float y = float.Parse(comps[1]);
-		float z = float.Parse(comps[2]);
+		float x = float.Parse(comps[0], CultureInfo.InvariantCulture);
+		float y = float.Parse(comps[1], CultureInfo.InvariantCulture);
+		float z = float.Parse(comps[2], CultureInfo.InvariantCulture);
 		return new Vector3(x, y, z);
 	}
 

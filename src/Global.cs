@@ -31,6 +31,7 @@ public partial class Global : Node
     public static int TCPServerPort { get; set; }  = 14000;
     public static int UDPServerPort { get; set; }  = 15000;
      public static int TCPActionServerPort { get; set; }  = 16000;
+    public static string SharedPassword { get; set; } = System.Environment.GetEnvironmentVariable("AGENT_PASSWORD") ?? "my_secure_password"; // Agents' first message on the TCPWorkers port
 
     public override void _Ready()
     {

@@ -66,17 +66,27 @@ public class TcpPoolServer
         {
             NetworkStream stream = client.GetStream();
             byte[] buffer = new byte[1024];
+            var decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+            string pending = "";
             while (_running)
             {
                 int bytesRead = stream.Read(buffer, 0, buffer.Length);
                 // Zero bytes means the peer closed the connection.
                 if (bytesRead <= 0) break;
                 // A read can hold part of a message or several messages, and a multibyte character
-                // may split across reads.
-                string msg = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                GD.Print("[TCP Pool Server] Received: " + msg);
-                // Deferred so the handler runs on the main thread rather than this socket thread.
-                _owner?.CallDeferred("OnTcpMessage", msg);
+                // may split across reads: the decoder keeps a split character's first bytes, and
+                // each message ends at a newline.
+                pending += new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
+                int end;
+                while ((end = pending.IndexOf('\n')) >= 0)
+                {
+                    string msg = pending.Substring(0, end);
+                    pending = pending.Substring(end + 1);
+                    GD.Print("[TCP Pool Server] Received: " + msg);
+                    // Deferred so the handler runs on the main thread rather than this socket thread.
+                    _owner?.CallDeferred("OnTcpMessage", msg);
+                }
             }
         }
         catch (Exception e)

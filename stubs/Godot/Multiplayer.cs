@@ -53,6 +53,8 @@ public class MultiplayerApi
 		var node = _tree?.Root.GetNodeOrNull<Node>(path);
 		var m = node == null ? null : FindRpc(node.GetType(), method, args.Length);
 		if (m == null) { GD.PrintErr($"RPC '{method}' from {from}: no such node or [Rpc] method at {path}."); return; }
+		if (m.GetCustomAttribute<RpcAttribute>().Mode == RpcMode.Authority && from != node.GetMultiplayerAuthority())
+		{ GD.PrintErr($"RPC '{method}' from {from} refused: only the node's authority may call it."); return; }
 		Run(node, m, from, args);
 	}
 

@@ -40,6 +40,7 @@ public class Node : GodotObject
 	public SceneTree GetTree() => _tree;
 	public bool IsInsideTree() => _tree != null;
 	public Node GetParent() => _parent;
+	public bool IsAncestorOf(Node node) { for (var n = node?._parent; n != null; n = n._parent) if (n == this) return true; return false; }
 	public T GetParent<T>() where T : class => _parent as T;
 	public List<Node> GetChildren() => new(_children);
 	public Viewport GetViewport() { var n = _parent; while (n != null && n is not Viewport) n = n._parent; return this as Viewport ?? n as Viewport; }

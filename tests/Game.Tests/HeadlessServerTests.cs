@@ -88,9 +88,11 @@ public class HeadlessServerTests : IDisposable
 	public void TheSharedPasswordIsAcceptedAndAWrongOneRefusedAndClosed()
 	{
 		using var agent = Start(20130);
+		Global.SharedPassword = "from the setting";
 		using var stranger = new Agent(_tree, 20132, null);
-		Assert.Equal("auth_fail", stranger.Ask("guess"));
+		Assert.Equal("auth_fail", stranger.Ask("my_secure_password"));
 		Assert.True(stranger.Closed());
+		using var configured = new Agent(_tree, 20132, "from the setting");
 		Assert.StartsWith("{\"type\":\"cube_list\"", agent.Ask("{'type':'get_cube_list'}"));
 	}
 
@@ -218,6 +220,11 @@ public class HeadlessServerTests : IDisposable
 		agent.Do("{'type':'despawn_cube','cube_name':'c3'}");
 		Assert.Null(Cube("c3") ?? Child(pins[1].Name) ?? Child(pins[1].Name + "_visual"));
 		Assert.Equal(new[] { "c1", "c2", "c4" }, List(agent));
+		// despawn_node of a cube removes it as despawn_cube does; the actions after it still run.
+		agent.Do("{'type':'despawn_node','node_name':'c4'}");
+		Spawn(agent, ("c5", 6));
+		Assert.Equal(new[] { "c1", "c2", "c5" }, List(agent));
+		Assert.Null(Cube("c4"));
 	}
 
 	[Fact]
@@ -277,8 +284,10 @@ public class HeadlessServerTests : IDisposable
 			Assert.Equal(answer, agent.Ask("{'type':'throw_ball'" + fields + "}"));
 		foreach (var request in new[] { "{'type':'set_color','cube_name':'a','hex':'zz8000'}", "{'type':'set_color','cube_name':'a','hex':'#12345'}",
 			"{'type':'fly'}", "no json", "{'type':'spawn_cube','cube_name':'c'}", "{'type':'create_joint','cube1':'a','cube2':'b','joint_type':'rope'}",
-			"{'type':'create_joint','cube1':'a','cube2':'x','joint_type':'pin'}", "{'type':'set_joint_param','joint_name':'x','param_name':'bias','value':1}" })
+			"{'type':'create_joint','cube1':'a','cube2':'x','joint_type':'pin'}", "{'type':'set_joint_param','joint_name':'x','param_name':'bias','value':1}",
+			"{'type':'despawn_node','node_name':'../PlanetManager'}" })
 			agent.Do(request);
+		Assert.NotNull(_tree.Root.GetNodeOrNull<PlanetManager>("Main/PlanetManager"));
 		Assert.Null(Cube("a").GetChildren().OfType<MeshInstance3D>().Single().MaterialOverride);
 		Assert.Empty(_server.GetChildren().OfType<Joint3D>());
 		Assert.Equal(new[] { "a", "b" }, List(agent));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -122,7 +123,7 @@ public class HostAndJoinTests
 	}
 
 	[Fact]
-	public void PlayerPositionAndScaleReachTheOtherPeerOnlyFromTheAuthority()
+	public void PlayerPositionFromTheAuthorityAndScaleThroughTheServerReachTheOtherPeer()
 	{
 		using var p = new Pair(21021);
 		Assert.True(p.Until(p.BothPlayersOnBoth));
@@ -136,11 +137,11 @@ public class HostAndJoinTests
 
 		p.Client.PushInput(new InputEventKey { Keycode = Key.Up, Pressed = true });
 		Assert.True(p.Until(() => p.OnHost<Node3D>(client).Scale == new Vector3(1.1f, 1.1f, 1.1f)));
-		// The client asks the server to scale the host's player: the host, its authority, ignores it.
+		// The client asks the server to scale the host's player: the host, its authority, applies it and passes it back.
 		p.OnClient<CustomMultiplayerSynchronizer>("1/MultiplayerSynchronizer").Scale = new Vector3(3, 3, 3);
+		Assert.True(p.Until(() => p.OnHost<Node3D>("1").Scale == new Vector3(3, 3, 3) && p.OnClient<Node3D>("1").Scale == new Vector3(3, 3, 3)));
 		p.Client.PushInput(new InputEventKey { Keycode = Key.R, Pressed = true });
 		Assert.True(p.Until(() => p.OnHost<Node3D>(client).Scale == Vector3.One));
-		Assert.Equal(Vector3.One, p.OnHost<Node3D>("1").Scale);
 	}
 
 	[Fact]
@@ -157,20 +158,34 @@ public class HostAndJoinTests
 		var output = Console.Out;
 		var log = new StringWriter();
 		Console.SetOut(TextWriter.Synchronized(log));
+		var culture = CultureInfo.CurrentCulture;
+		var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+		(comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+		CultureInfo.CurrentCulture = comma;
 		try
 		{
+			// Messages end at a newline, whether several come in one read or one comes in two, and '.' is the decimal point.
 			using var raw = new TcpClient("127.0.0.1", 21032);
-			Send(raw.GetStream(), "(1, 2, 3)", "");
-			Assert.True(p.Until(() => log.ToString().Contains("Message format unexpected.")));
+			Send(raw.GetStream(), "(1, 2, 3)\n(4.5, 0, 0);(0, 0, 0)\n(6, 0", "");
+			Thread.Sleep(100);
+			Send(raw.GetStream(), ", 0);(0, 0, 0)\n", "");
+			Assert.True(p.Until(() => log.ToString().Contains("Message format unexpected.") && p.Cubes(p.Host).Count == 3));
 		}
-		finally { Console.SetOut(output); }
-		Assert.Single(p.Cubes(p.Host));
+		finally { Console.SetOut(output); CultureInfo.CurrentCulture = culture; }
+		Assert.Equal(new[] { 4.5f, 6f }, p.Cubes(p.Host).Values.Where(c => c != cube).Select(c => c.GlobalPosition.X).Order());
 
 		p.OnClient<Node>("CubeSyncServer").RpcId(1, "HandleClientCubeRequest", new Vector3(1, 2, 3), new Vector3(0, 90, 0), (long)p.ClientId);
-		Assert.True(p.Until(() => p.Cubes(p.Client).Count == 2));
-		var requested = p.Cubes(p.Host).Values.Single(c => c != cube);
-		Assert.Equal(new Vector3(1, 2, 3), requested.GlobalPosition);
+		Assert.True(p.Until(() => p.Cubes(p.Client).Count == 4));
+		var requested = p.Cubes(p.Host).Values.Single(c => c.GlobalPosition == new Vector3(1, 2, 3));
 		Assert.Equal((long)p.ClientId, (long)p.Cubes(p.Client)[requested.Name].GetMeta("owner_id"));
+
+		// A client may neither move nor remove the server's cubes; the request after them shows they were handled.
+		p.OnClient<Node>("CubeSyncServer").RpcId(1, "SyncCubeTransform", requested.Name.ToString(), new Vector3(9, 9, 9), Vector3.Zero);
+		p.OnClient<Node>("CubeSyncServer").RpcId(1, "RemoveCubeFromClient", cube.Name.ToString());
+		p.OnClient<Node>("CubeSyncServer").RpcId(1, "HandleClientCubeRequest", new Vector3(1, 2, 3), Vector3.Zero, (long)p.ClientId);
+		Assert.True(p.Until(() => p.Cubes(p.Host).Count == 5));
+		Assert.True(GodotObject.IsInstanceValid(cube) && p.Cubes(p.Host).ContainsKey(cube.Name));
+		Assert.Equal(new Vector3(1, 2, 3), requested.GlobalPosition);
 	}
 
 	[Fact]
