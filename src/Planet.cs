@@ -106,9 +106,14 @@ public partial class Planet : Node3D
         foreach (Node childNode in childrenToRemove)
         {
             // QueueFree removes nodes at frame end, so they still exist until then. planetData
-            // lists and any Global entry are left untouched here.
+            // lists are left untouched here.
             childNode.QueueFree();
         }
+
+        // The Global entry goes too, so a later Initialize stores this planet once.
+        foreach (var cell in new List<Vector3I>(Global.PlanetsGrid.Keys))
+            if (Global.PlanetsGrid[cell].Remove(planetData) && Global.PlanetsGrid[cell].Count == 0)
+                Global.PlanetsGrid.Remove(cell);
 
         IsInitialized = false;
     }

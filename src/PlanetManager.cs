@@ -39,14 +39,14 @@ public partial class PlanetManager : Node3D
 		var activeCells = new List<Vector3>();
 		int initializedCount = _activePlanets.Values.Count(node => node is Planet { IsInitialized: true });
 
-		// Only the 5x5x5 block of cells around the player is scanned, so with 800-unit spacing a
-		// planet about 2000 units off an axis can be missed even though it is inside the spawn
-		// radius.
-		for (int dx = -2; dx <= 2; dx++)
+		// Every cell that can hold a planet within the spawn radius is scanned.
+		int reach = Mathf.CeilToInt(Global.SpawnRadius / _gridSpacing);
+		int verticalReach = Mathf.CeilToInt(Global.SpawnRadius / _verticalSpacing);
+		for (int dx = -reach; dx <= reach; dx++)
 		{
-			for (int dy = -2; dy <= 2; dy++)
+			for (int dy = -verticalReach; dy <= verticalReach; dy++)
 			{
-				for (int dz = -2; dz <= 2; dz++)
+				for (int dz = -reach; dz <= reach; dz++)
 				{
 					Vector3I cellId = new Vector3I(playerCell.X + dx, playerCell.Y + dy, playerCell.Z + dz);
 

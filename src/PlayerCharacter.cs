@@ -159,14 +159,15 @@ private float _yaw = 0.0f;
                 _touchCount--; // Decrement touch count when released
 
 
-                // Reset pinching when fewer than two fingers remain
+                // Reset pinching when fewer than two fingers remain; a finger still held keeps its
+                // positions
                 if (_touchCount < 2)
                 {
                     _isPinching = false;
-                    _touchPosition1 = Vector2.Zero;
-                    _touchPosition2 = Vector2.Zero;
-                    _previousTouchPosition1 = Vector2.Zero;
-                    _previousTouchPosition2 = Vector2.Zero;
+                    if (touchEvent.Index == 0)
+                        _touchPosition1 = _previousTouchPosition1 = Vector2.Zero;
+                    else if (touchEvent.Index == 1)
+                        _touchPosition2 = _previousTouchPosition2 = Vector2.Zero;
                     GD.Print("Pinching stopped");
                 }
             }

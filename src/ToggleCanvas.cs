@@ -70,9 +70,9 @@ public partial class ToggleCanvas : CanvasLayer
     }
     public override void _Input(InputEvent @event)
     {
-        // keyEvent.Pressed is also true for echo events, so holding Escape keeps toggling
-        // visibility.
-        if (@event is InputEventKey keyEvent && keyEvent.Pressed && keyEvent.Keycode == Key.Escape)
+        // keyEvent.Pressed is also true for echo events, which are skipped, so holding Escape
+        // toggles visibility once.
+        if (@event is InputEventKey keyEvent && keyEvent.Pressed && !keyEvent.Echo && keyEvent.Keycode == Key.Escape)
         {
             // Showing the menu frees the cursor and hiding it captures the cursor again, so the
             // mouse mode always follows the overlay.

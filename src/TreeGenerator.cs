@@ -29,7 +29,7 @@ public partial class TreeGenerator : Node3D
     private const float LeafRadius = 0.3f;
     /// <summary>
     /// Leaves sit between 80% and 100% of BranchLength along the branch, which is 1.6m to 2.0m from
-    /// its local origin.
+    /// its base.
     /// </summary>
     private const float LeafMinFrac = 0.8f;
     private const float LeafClusterRadius = 0.3f;
@@ -91,7 +91,7 @@ public partial class TreeGenerator : Node3D
         trunkInstance.Mesh = trunkMesh;
         var trunkMaterial = new StandardMaterial3D { AlbedoColor = new Color("#6b4c2a") };
         trunkInstance.MaterialOverride = trunkMaterial;
-        var trunkTransform = trunkInstance.GlobalTransform;
+        var trunkTransform = trunkInstance.Transform;
         // The cylinder mesh is centred on its origin, so lifting it by half its height puts the
         // base at y = 0.
         trunkTransform.Origin = new Vector3(0, TrunkHeight / 2, 0);
@@ -173,8 +173,8 @@ public partial class TreeGenerator : Node3D
 
             // Randomly choose a height for the leaf cluster
             var leafHeightInterpol = (float)rng.NextDouble() * (1.0f - LeafMinFrac) + LeafMinFrac;
-            // Measured from the branch midpoint, 1.6 to 2.0m reaches 0.6 to 1.0m past the 1m tip.
-            var leafHeight = leafHeightInterpol * BranchLength;
+            // The branch origin is its midpoint, so 1.6 to 2.0m from the base is 0.6 to 1.0m from it.
+            var leafHeight = leafHeightInterpol * BranchLength - BranchLength / 2;
 
             // Random horizontal offset within spread radius
             var angle = (float)rng.NextDouble() * (float)Mathf.Tau;
@@ -208,10 +208,13 @@ public partial class TreeGenerator : Node3D
     {
         var collisionShape3D = new CollisionShape3D();
         var boxShape = new BoxShape3D();
-        // The 7m height is centred on the node origin and is not offset like the trunk, so it
-        // covers y = -3.5 to 3.5.
+        // The 7m box is lifted by half its height like the trunk, so it covers y = 0 to 7, and it
+        // sits in a static body, as a shape gives collision only under a physics body.
         boxShape.Size = new Vector3(1.25f, 7f, 1.25f);
         collisionShape3D.Shape = boxShape;
-        AddChild(collisionShape3D);
+        collisionShape3D.Position = new Vector3(0, boxShape.Size.Y / 2, 0);
+        var collisionBody = new StaticBody3D();
+        collisionBody.AddChild(collisionShape3D);
+        AddChild(collisionBody);
     }
 }

@@ -310,7 +310,7 @@ public static class Input
 }
 
 public class InputEvent : Resource { }
-public class InputEventKey : InputEvent { public bool Pressed { get; set; } public Key Keycode { get; set; } }
+public class InputEventKey : InputEvent { public bool Pressed { get; set; } public bool Echo { get; set; } public Key Keycode { get; set; } }
 public class InputEventMouseMotion : InputEvent { public Vector2 Relative { get; set; } }
 public class InputEventScreenTouch : InputEvent { public int Index { get; set; } public Vector2 Position { get; set; } public bool Pressed { get; set; } }
 public class InputEventScreenDrag : InputEvent { public int Index { get; set; } public Vector2 Position { get; set; } }

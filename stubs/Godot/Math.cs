@@ -219,6 +219,7 @@ public static class Mathf
 	public static float DegToRad(float deg) => deg * (Pi / 180f);
 	public static float RadToDeg(float rad) => rad * (180f / Pi);
 	public static int FloorToInt(float s) => (int)MathF.Floor(s);
+	public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
 	public static float DbToLinear(float db) => MathF.Exp(db * 0.115129254649702284f);      // ln(10) / 20
 	public static float LinearToDb(float linear) => MathF.Log(linear) * 8.68588963806503655f; // 20 / ln(10)
 }

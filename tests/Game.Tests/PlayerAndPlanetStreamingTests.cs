@@ -205,6 +205,15 @@ public class PlayerAndPlanetStreamingTests
 	}
 
 	[Fact]
+	public void APlanetThreeCellsAwayInsideTheSpawnRadiusIsSpawned()
+	{
+		using var session = new Session(spawn: 2500);
+		var host = session.Host(22100);
+		session.Frames(1);
+		Assert.Contains(new Vector3(2400, 0, 0), Planets(host).Select(p => p.Position));
+	}
+
+	[Fact]
 	public void APlanetBeyondTheDeinitRadiusKeepsItsMeshAndIsInitialisedAgainOnReturn()
 	{
 		using var session = new Session(spawn: 900, despawn: 5000, init: 10, deinit: 500);

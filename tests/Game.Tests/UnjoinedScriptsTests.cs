@@ -196,8 +196,11 @@ public class UnjoinedScriptsTests
 			var foot = branch.Position - branch.Transform.Basis.Y;
 			Assert.True(Math.Abs(foot.X) < 1e-3 && Math.Abs(foot.Z) < 1e-3 && foot.Y >= 2 - 1e-3 && foot.Y <= 4.5 + 1e-3, $"branch foot {foot}");
 			Assert.All(parts.Skip(2 + b * 7).Take(6), leaf => Assert.Equal(0.3f, ((SphereMesh)((MeshInstance3D)leaf).Mesh).Radius));
+			// Leaves sit 1.6 to 2.0 m from the branch's base, that is 0.6 to 1.0 m from its midpoint origin.
+			Assert.All(parts.Skip(2 + b * 7).Take(6), leaf => Assert.InRange((branch.Transform.AffineInverse() * ((Node3D)leaf).Position).Y, 0.6f - 1e-3f, 1f + 1e-3f));
 		}
-		Assert.Equal(new Vector3(1.25f, 7f, 1.25f), ((BoxShape3D)((CollisionShape3D)parts[^1]).Shape).Size);
+		var box = Assert.IsType<CollisionShape3D>(Assert.Single(Assert.IsType<StaticBody3D>(parts[^1]).GetChildren()));
+		Assert.Equal((new Vector3(1.25f, 7f, 1.25f), new Vector3(0, 3.5f, 0)), (((BoxShape3D)box.Shape).Size, box.Position));
 		Assert.Equal(Shape(parts), Shape(Build("oak")));
 		Assert.NotEqual(Shape(parts), Shape(Build("elm")));
 		Assert.Empty(Build(""));
